@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using System.Linq;
 
 namespace Mivolix.PhotoScan.IO
 {
@@ -37,7 +38,7 @@ namespace Mivolix.PhotoScan.IO
         /// </summary>
         public byte[] PaletteEntries
         {
-            get { return null; }
+            get { return m_palette?.SelectMany(c => new[] { c.R, c.G, c.B }).ToArray(); }
         }
 
         /// <summary>
