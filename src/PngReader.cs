@@ -1,12 +1,11 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Linq;
 
 namespace Mivolix.PhotoScan.IO
 {
-    public partial class PngReader :  System.IDisposable
+    public partial class PngReader : IDisposable
     {
         #region Constructor
         public PngReader()

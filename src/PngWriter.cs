@@ -1,11 +1,9 @@
 using System;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 
 namespace  Mivolix.PhotoScan.IO
 {
-    public partial class PngWriter : System.IDisposable
+    public partial class PngWriter : IDisposable
     {
         #region Constructor
         public PngWriter()
