@@ -134,7 +134,7 @@ namespace Mivolix.PhotoScan.IO
         }
 
         /// <summary>
-        /// Implemenet the dispose pattern
+        /// Implement the dispose pattern
         /// </summary>
         /// <param name="disposing"></param>
         protected virtual void Dispose(bool disposing)
