@@ -14,8 +14,8 @@ namespace Mivolix.PhotoScan.IO
         public bool Open(string fileName)
         {
             var signature = new byte[8];
-            if ((m_outFile = fopen(fileName, "rb")) != IntPtr.Zero)
-                fread(signature, (IntPtr)1, (IntPtr)8, m_outFile);
+            if ((m_inFile = fopen(fileName, "rb")) != IntPtr.Zero)
+                fread(signature, (IntPtr)1, (IntPtr)8, m_inFile);
             if (!signature.SequenceEqual(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }))
             {
                 ReleaseResources();
@@ -25,7 +25,7 @@ namespace Mivolix.PhotoScan.IO
             m_png_ptr = png_create_read_struct(PNG_LIBPNG_VER_STRING, null, null, null);
             m_info_ptr = png_create_info_struct(m_png_ptr);
             m_end_info_ptr = png_create_info_struct(m_png_ptr);
-            png_init_io(m_png_ptr, m_outFile);
+            png_init_io(m_png_ptr, m_inFile);
             png_set_sig_bytes(m_png_ptr, 8);
             png_read_info(m_png_ptr, m_info_ptr);
             png_get_IHDR(m_png_ptr, m_info_ptr, out m_width, out m_height, out int depth, out int colorType, out _, out _, out _);
@@ -98,9 +98,9 @@ namespace Mivolix.PhotoScan.IO
         private void ReleaseResources()
         {
             png_destroy_read_struct(ref m_png_ptr, ref m_info_ptr, ref m_end_info_ptr);
-            if (m_outFile != IntPtr.Zero)
-                fclose(m_outFile);
-            m_outFile = IntPtr.Zero;
+            if (m_inFile != IntPtr.Zero)
+                fclose(m_inFile);
+            m_inFile = IntPtr.Zero;
         }
     }
 }

@@ -164,7 +164,7 @@ namespace Mivolix.PhotoScan.IO
         private int m_height         ;       
         private  int m_cacheImageSize;
         private string m_fileName;
-        private IntPtr m_outFile;
+        private IntPtr m_inFile;
         private IntPtr m_png_ptr;
         private IntPtr m_info_ptr;
         private IntPtr m_end_info_ptr;
