@@ -58,10 +58,13 @@ public class PngTests
         }
         Equal(Pixels(source, 1), Pixels(new Bitmap(path), 1));
 
+        reader.Dispose();
         reader = new PngReader { CacheImageSize = 3 };
         reader.Open(path);
         Equal(150, reader.Dpi);
         Equal(Pixels(source, 5), Pixels(reader.CreateBitmap(8), 1));
         Throws<InvalidOperationException>(() => reader.CreateBitmap(8));
+        reader.Dispose();
+        File.Delete(path);
     }
 }
